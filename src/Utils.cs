@@ -221,7 +221,7 @@ namespace GarroVia
         /// Returns 1 on the first call for a part and type, and the incremented value after that.
         /// Each upsert needs a unique key on (part, counter_type) to stay atomic.
         /// </summary>
-        public static long GetNextCounterValue(AppSettings appSettings, DbConnection db, long partId, int CounterType)
+        public static long GetNextCounterValue(AppSettings appSettings, DbConnection db, long partId, int CounterType, DbTransaction? transaction = null)
         {
             string query = "";
 
@@ -256,7 +256,7 @@ namespace GarroVia
                 OUTPUT inserted.counter_value;";
             }
 
-            return db.QuerySingle<long>(query, new { part = partId, type = CounterType });
+            return db.QuerySingle<long>(query, new { part = partId, type = CounterType }, transaction);
         }
 
     }

@@ -72,6 +72,7 @@ namespace GarroVia.Tests
             ["price_type"] = "<row><name>Retail</name><ext_id>PR1</ext_id></row>",
             ["client"] = "<row><name>Client one</name><category_id>CC1</category_id><price_id>PR1</price_id><payment_id>PT1</payment_id><ext_id>C1</ext_id></row>" +
                          "<row><name>Client two</name><category_id>nowhere</category_id><ext_id>C2</ext_id></row>",
+            ["client_agent"] = "<row><client_id>C1</client_id><agent_id>A1</agent_id><ext_id>CA1</ext_id></row>",
             ["product_category"] = "<row><name>Drinks</name><ext_id>PC1</ext_id></row><row><name>Juice</name><parent_id>PC1</parent_id><ext_id>PC2</ext_id></row>",
             ["product"] = "<row><name>Apple juice</name><base_unit_id>796</base_unit_id><category_id>PC2</category_id><main_unit_id>BOX</main_unit_id><sort>1</sort><sku>AJ-1</sku><ext_id>P1</ext_id></row>",
             ["product_unit"] = "<row><name>Box</name><unit_id>778</unit_id><product_id>P1</product_id><coefficient>12.0000</coefficient><ext_id>U1</ext_id></row>",
