@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using Dapper;
 using Xunit;
 
 namespace GarroVia.Tests
@@ -153,12 +152,7 @@ namespace GarroVia.Tests
                 Assert.True(Directory.Exists(Path.Combine(settings.localExchangeRoot, "NorthCo", "Export")));
                 Assert.Equal(HttpStatusCode.Unauthorized, api.GetAsync("/north/api/revision").Result.StatusCode);
 
-                Partitions partition;
-                using (var db = ConnectionUtils.GetConnection(settings))
-                {
-                    db.Open();
-                    partition = db.QuerySingle<Partitions>("select * from partitions");
-                }
+                Partitions partition = TestEnv.Query<Partitions>(settings, "select * from partitions").Single();
                 Assert.Equal((14, true, "1.0"), (partition.arch_depth, partition.use_discount, partition.min_vers));
                 string list = client.GetStringAsync("/admin/partitions").Result;
                 Assert.Contains("<td>North</td>", list);
@@ -169,12 +163,8 @@ namespace GarroVia.Tests
 
                 TestEnv.ImportReferenceData(settings, partition);
                 Assert.Contains("Clear complete", Text(Post(client, "/admin/partitions/clear", "id", partition.id.ToString())));
-                using (var db = ConnectionUtils.GetConnection(settings))
-                {
-                    db.Open();
-                    Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from client"));
-                    Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from partitions"));
-                }
+                Assert.Empty(TestEnv.Query<client_d>(settings, "select * from client"));
+                Assert.Single(TestEnv.Query<Partitions>(settings, "select * from partitions"));
 
                 Assert.Contains("Deletion complete", Text(Post(client, "/admin/partitions/delete", "id", partition.id.ToString())));
                 Assert.Contains("No partitions yet.", client.GetStringAsync("/admin/partitions").Result);

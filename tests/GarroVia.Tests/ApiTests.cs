@@ -10,9 +10,7 @@ namespace GarroVia.Tests
     {
         private static long IdOf(AppSettings settings, string table, string extId)
         {
-            using var db = ConnectionUtils.GetConnection(settings);
-            db.Open();
-            return db.QuerySingle<long>("select id from " + table + " where ext_id = @extId", new { extId });
+            return TestEnv.Query<long>(settings, "select id from " + table + " where ext_id = @extId", new { extId }).Single();
         }
 
         private static JsonElement GetJson(HttpClient client, string url)
@@ -23,7 +21,7 @@ namespace GarroVia.Tests
             return JsonDocument.Parse(body).RootElement;
         }
 
-        private static (AppSettings, Partitions, HttpServer) StartWithData(int dbType, string minVers = "")
+        internal static (AppSettings, Partitions, HttpServer) StartWithData(int dbType, string minVers = "")
         {
             AppSettings settings = TestEnv.NewSettings(dbType);
             Partitions partition = TestEnv.NewPartition(settings);

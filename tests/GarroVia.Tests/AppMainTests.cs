@@ -1,4 +1,3 @@
-using Dapper;
 using Dapper.Contrib.Extensions;
 using Xunit;
 
@@ -35,12 +34,7 @@ namespace GarroVia.Tests
             try
             {
                 TestEnv.WaitForPort(settings.portHttp, true);
-                WaitFor(() =>
-                {
-                    using var db = ConnectionUtils.GetConnection(settings);
-                    db.Open();
-                    return db.ExecuteScalar<int>("select count(*) from agent") == 2;
-                }, "the agents are imported");
+                WaitFor(() => TestEnv.Query<agent_d>(settings, "select * from agent").Count == 2, "the agents are imported");
                 WaitFor(() => File.Exists(Path.Combine(Utils.GetPartitionExportPath(settings, partition), "export1.xml")), "the visit is exported");
 
                 int newPort = TestEnv.FreePort();

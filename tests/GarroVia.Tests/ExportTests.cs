@@ -1,6 +1,5 @@
 using System.Net;
 using System.Xml.Linq;
-using Dapper;
 using Xunit;
 
 namespace GarroVia.Tests
@@ -24,9 +23,7 @@ namespace GarroVia.Tests
 
         private static List<string> Unexported(AppSettings settings, string table)
         {
-            using var db = ConnectionUtils.GetConnection(settings);
-            db.Open();
-            return db.Query<string>("select doc_number from " + table + " where doc_export = @no order by id", new { no = false }).ToList();
+            return TestEnv.Query<string>(settings, "select doc_number from " + table + " where doc_export = @no order by id", new { no = false });
         }
 
         [Theory]
@@ -34,10 +31,7 @@ namespace GarroVia.Tests
         [InlineData(2)]
         public void Export_WritesVisitsWithTheirOrders_MarksThem_AndResendsAVisitWithALaterOrder(int dbType)
         {
-            AppSettings settings = TestEnv.NewSettings(dbType);
-            Partitions partition = TestEnv.NewPartition(settings);
-            TestEnv.ImportReferenceData(settings, partition);
-            HttpServer server = TestEnv.StartServer(settings);
+            var (settings, partition, server) = ApiTests.StartWithData(dbType);
             try
             {
                 string exportPath = Utils.GetPartitionExportPath(settings, partition);
@@ -81,10 +75,7 @@ namespace GarroVia.Tests
         [InlineData(2)]
         public void Export_WithoutTheExportFolder_MarksNothing_AndTheNextPassSendsIt(int dbType)
         {
-            AppSettings settings = TestEnv.NewSettings(dbType);
-            Partitions partition = TestEnv.NewPartition(settings);
-            TestEnv.ImportReferenceData(settings, partition);
-            HttpServer server = TestEnv.StartServer(settings);
+            var (settings, partition, server) = ApiTests.StartWithData(dbType);
             try
             {
                 string exportPath = Utils.GetPartitionExportPath(settings, partition);

@@ -1,4 +1,3 @@
-using Dapper;
 using Xunit;
 
 namespace GarroVia.Tests
@@ -58,23 +57,14 @@ namespace GarroVia.Tests
                 Assert.True(Directory.Exists(Path.Combine(FtpHome, folder, "Import")));
                 Assert.True(Directory.Exists(Path.Combine(FtpHome, folder, "Export")));
 
-                Partitions partition;
-                using (var db = ConnectionUtils.GetConnection(settings))
-                {
-                    db.Open();
-                    partition = db.QuerySingle<Partitions>("select * from partitions");
-                }
+                Partitions partition = TestEnv.Query<Partitions>(settings, "select * from partitions").Single();
                 foreach (var file in TestEnv.ReferenceFiles)
                 {
                     File.WriteAllText(Path.Combine(FtpHome, folder, "Import", file.Key + ".xml"), "<data>" + file.Value + "</data>");
                 }
                 new ImportService(settings, partition).StartImportPart();
-                using (var db = ConnectionUtils.GetConnection(settings))
-                {
-                    db.Open();
-                    Assert.Equal(2, db.ExecuteScalar<int>("select count(*) from client"));
-                    Assert.Equal(13, db.ExecuteScalar<int>("select count(*) from imp_file_hash"));
-                }
+                Assert.Equal(2, TestEnv.Query<client_d>(settings, "select * from client").Count);
+                Assert.Equal(13, TestEnv.Query<imp_file_hash>(settings, "select * from imp_file_hash").Count);
 
                 ExportTests.PostDocuments(settings, "V-1", true, "O-1");
                 new ExportService(settings).StartExport();

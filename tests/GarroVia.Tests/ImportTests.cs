@@ -8,16 +8,12 @@ namespace GarroVia.Tests
     {
         private static T Query<T>(AppSettings settings, string sql, object param = null)
         {
-            using var db = ConnectionUtils.GetConnection(settings);
-            db.Open();
-            return db.QuerySingle<T>(sql, param);
+            return TestEnv.Query<T>(settings, sql, param).Single();
         }
 
         private static List<T> Rows<T>(AppSettings settings, string table)
         {
-            using var db = ConnectionUtils.GetConnection(settings);
-            db.Open();
-            return db.Query<T>("select * from " + table + " order by id").ToList();
+            return TestEnv.Query<T>(settings, "select * from " + table + " order by id");
         }
 
         [Theory]

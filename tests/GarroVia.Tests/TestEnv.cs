@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using Dapper;
 using Dapper.Contrib.Extensions;
 using Xunit;
 
@@ -99,6 +100,13 @@ namespace GarroVia.Tests
                 WriteImportFile(settings, partition, file.Key, file.Value);
             }
             new ImportService(settings, partition).StartImportPart();
+        }
+
+        public static List<T> Query<T>(AppSettings settings, string sql, object param = null)
+        {
+            using var db = ConnectionUtils.GetConnection(settings);
+            db.Open();
+            return db.Query<T>(sql, param).ToList();
         }
 
         public static HttpServer StartServer(AppSettings settings)
