@@ -56,11 +56,9 @@ namespace GarroVia
 
         private static Mutex CreateSingleInstanceMutex()
         {
-            // The "Global\" prefix makes the name visible across all Windows sessions, so a
-            // console run and a service run also exclude each other.
-            string mutexName = OperatingSystem.IsWindows()
-                ? @"Global\galrevio.service"
-                : "galrevio.service";
+            // The "Global\" prefix makes the name visible across all sessions, on Windows and on
+            // Linux alike, so runs from different terminals or a service also exclude each other.
+            string mutexName = @"Global\galrevio.service";
 
             var createdMutex = new Mutex(false, mutexName, out bool createdNew);
             if (createdNew)

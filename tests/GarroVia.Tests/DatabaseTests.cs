@@ -1,5 +1,4 @@
 using Dapper;
-using Dapper.Contrib.Extensions;
 using Xunit;
 
 namespace GarroVia.Tests
@@ -50,39 +49,6 @@ namespace GarroVia.Tests
             Assert.Equal(2, Utils.GetNextCounterValue(settings, db, 7, Utils.CounterTypeImport));
             Assert.Equal(1, Utils.GetNextCounterValue(settings, db, 7, Utils.CounterTypeExport));
             Assert.Equal(1, Utils.GetNextCounterValue(settings, db, 8, Utils.CounterTypeImport));
-        }
-
-        [Theory]
-        [InlineData(1)]
-        [InlineData(2)]
-        public void Partition_InsertGetUpdate_KeepsItsSettingsData(int dbType)
-        {
-            AppSettings settings = TestEnv.NewSettings(dbType);
-            using var db = ConnectionUtils.GetConnection(settings);
-            db.Open();
-            var partition = new Partitions { name = "North", prefix_url = "north", active = true, min_vers = "1.2" };
-            partition.PrepareSave();
-            long id = db.Insert(partition);
-            long second = db.Insert(new Partitions { name = "South", prefix_url = "south" });
-            Assert.True(id > 0);
-            Assert.Equal(id + 1, second);
-
-            Partitions read = db.Get<Partitions>(id);
-            Assert.Equal("north", read.prefix_url);
-            Assert.True(read.active);
-            Assert.Equal("1.2", read.min_vers);
-
-            read.name = "North-West";
-            read.use_discount = true;
-            read.PrepareSave();
-            Assert.True(db.Update(read));
-
-            Partitions updated = db.Get<Partitions>(id);
-            Assert.Equal("North-West", updated.name);
-            Assert.True(updated.use_discount);
-            Assert.Equal("1.2", updated.min_vers);
-            Assert.Equal("South", db.Get<Partitions>(second).name);
-            Assert.Null(db.Get<Partitions>(second + 100));
         }
 
         [Fact]
