@@ -888,11 +888,11 @@ namespace GarroVia
                             WHERE COLUMN_NAME = 'part' AND 
                             " + tblCatalok + " = @dbName";
 
-                // PostgreSQL's catalog name is compared in lower case, so the configured name is
-                // lowered first. The other dialects use the name as configured.
+                // The catalog holds the name as the database was created, quoted with its case, so
+                // every dialect uses the name as configured.
                 var tablesWithPartitionId = db.Query<string>(
                     strSql,
-                    new { dbName = ConnectionUtils.IsPostgreSql(settings) ? settings.baseSQL.ToLowerInvariant() : settings.baseSQL }).ToList();
+                    new { dbName = settings.baseSQL }).ToList();
 
                 // Deletes the partition's rows from every matching table before the partitions row
                 // itself. Keep this order so the partition row is only removed after its data. The

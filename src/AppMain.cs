@@ -212,6 +212,12 @@ namespace GarroVia
 
                         Stop();
                         Thread.Sleep(1500);
+                        // The new exporter starts with its busy flag clear, so a pass still
+                        // running must end first, or the next Start would run a second one.
+                        while (Exporter.isStarted)
+                        {
+                            Thread.Sleep(100);
+                        }
 
                         // Settings and the exporter are rebuilt from the file so that a restart
                         // picks up saved changes.

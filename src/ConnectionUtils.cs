@@ -107,7 +107,7 @@ namespace GarroVia
                 UserID = settings.userSQL,
                 Password = settings.passwordSQL,
                 Encrypt = true,
-                TrustServerCertificate = true
+                TrustServerCertificate = false
             };
 
             return connectionStringBuilder.ConnectionString;

@@ -78,9 +78,8 @@ internal static class DbInitializerUtils
             1 => "SELECT 1 FROM pg_database WHERE datname = @name",
             _ => "SELECT database_id FROM sys.databases WHERE name = @name",
         };
-        // PostgreSQL folds unquoted names to lower case, so the name is lowered for the
-        // pg_database lookup; the quoted CREATE DATABASE keeps the original case.
-        var name = settings.dbType == 1 ? settings.baseSQL.ToLowerInvariant() : settings.baseSQL;
+        // The quoted CREATE DATABASE keeps the name's case, so PostgreSQL is asked for it as given.
+        var name = settings.baseSQL;
         if (settings.dbType == 2)
         {
             // MySQL returns the schema name as text, so it is read as a string rather than as a
@@ -125,7 +124,7 @@ internal static class DbInitializerUtils
         conn.Open();
         // Only SQL Server scripts are split on lines consisting solely of GO, since GO is a client
         // batch separator and not SQL; blank batches are skipped.
-        if (settings.dbType == 0)
+        if (prefix == "mssql")
         {
             foreach (var batch in Regex.Split(sql, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {

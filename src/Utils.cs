@@ -244,8 +244,8 @@ namespace GarroVia
             }
             else
             {
-                // Microsoft SQL: Use MERGE with OUTPUT
-                query = @"MERGE app_counters AS target
+                // Microsoft SQL: MERGE with OUTPUT; HOLDLOCK keeps it atomic for a new key
+                query = @"MERGE app_counters WITH (HOLDLOCK) AS target
                 USING (SELECT @part AS part, @type AS counter_type) AS source
                 ON (target.part = source.part AND target.counter_type = source.counter_type)
                 WHEN MATCHED THEN 
