@@ -363,12 +363,12 @@ namespace GarroVia
         }
 
         /// <summary>
-        /// The file name comes from counter 2 of the partition, for example counter 17 gives
+        /// The file name comes from the partition's export counter, for example counter 17 gives
         /// export17.xml. Each partition has its own temp folder, so partitions do not clash.
         /// </summary>
         private void CreateTempFileExport(System.Data.Common.DbConnection dbConnection)
         {
-            long counter = Utils.GetNextCounterValue(appSettings, dbConnection, currentPart.id, 2);
+            long counter = Utils.GetNextCounterValue(appSettings, dbConnection, currentPart.id, Utils.CounterTypeExport);
             fileNameExport = "export" + counter + ".xml";
             var tmpRoot = Path.Combine(Path.GetTempPath(), "export_part_" + currentPart.id);
             Directory.CreateDirectory(tmpRoot);
