@@ -21,7 +21,7 @@ namespace GarroVia
         /// Set from outside to ask for a stop; it is checked only between partitions, so the
         /// current partition finishes first.
         /// </summary>
-        public bool Stoped;
+        public bool Stopped;
         public Partitions currentPart;
         private string tempFileExport;
         private string fileNameExport;
@@ -46,7 +46,7 @@ namespace GarroVia
         {
             try
             {
-                Stoped = false;
+                Stopped = false;
                 isStarted = true;
                 using (var connection = ConnectionUtils.GetConnection(appSettings))
                 {
@@ -58,7 +58,7 @@ namespace GarroVia
                     {
                         // Throws when a stop was requested, which leaves the loop through the
                         // outer catch.
-                        ChecktStoped();
+                        CheckStopped();
                         currentPart = d;
                         StartExportPart(connection);
                     }
@@ -424,9 +424,9 @@ namespace GarroVia
             }
         }
 
-        private void ChecktStoped()
+        private void CheckStopped()
         {
-            if (Stoped)
+            if (Stopped)
             {
                 throw new Exception("Thread stopped");
             }

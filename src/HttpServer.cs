@@ -18,7 +18,7 @@ namespace GarroVia
         private readonly AppSettings appSettings;
         private WebApplication app;
         public bool isStarted;
-        public bool Stoped;
+        public bool Stopped;
 
         public HttpServer(AppSettings appSettings)
         {
@@ -34,7 +34,7 @@ namespace GarroVia
             {
                 // Cleared before starting so a fault during a later run is logged unless a stop
                 // was requested.
-                Stoped = false;
+                Stopped = false;
                 isStarted = true;
 
                 ReloadPartitions();
@@ -102,7 +102,7 @@ namespace GarroVia
             catch (Exception ex)
             {
                 // Exceptions caused by a requested stop are expected and not reported.
-                if (!Stoped)
+                if (!Stopped)
                 {
                     logger.Error(ex, "HTTP/S server error on port {0}", appSettings.portHttp);
                 }
@@ -116,7 +116,7 @@ namespace GarroVia
 
         public void RequestStop()
         {
-            Stoped = true;
+            Stopped = true;
             try
             {
                 // Blocks the caller until shutdown completes; any error during shutdown is
