@@ -863,21 +863,21 @@ namespace GarroVia
                 db.Open();
 
                 string strSql;
-                string tblCatalok = "TABLE_CATALOG";
+                string tblCatalog = "TABLE_CATALOG";
                 string tblPrefix = "[";
-                string tblSufix = "]";
+                string tblSuffix = "]";
 
                 if (ConnectionUtils.IsMySql(settings))
                 {
-                    tblCatalok = "TABLE_SCHEMA";
+                    tblCatalog = "TABLE_SCHEMA";
                     tblPrefix = "`";
-                    tblSufix = "`";
+                    tblSuffix = "`";
                 }
                 else if (ConnectionUtils.IsPostgreSql(settings))
                 {
-                    tblCatalok = "TABLE_CATALOG";
+                    tblCatalog = "TABLE_CATALOG";
                     tblPrefix = "\"";
-                    tblSufix = "\"";
+                    tblSuffix = "\"";
                 }
 
                 // Finds every table in the configured database that has a 'part' column. MySQL
@@ -886,7 +886,7 @@ namespace GarroVia
                 strSql = @"SELECT TABLE_NAME 
                             FROM INFORMATION_SCHEMA.COLUMNS 
                             WHERE COLUMN_NAME = 'part' AND 
-                            " + tblCatalok + " = @dbName";
+                            " + tblCatalog + " = @dbName";
 
                 // The catalog holds the name as the database was created, quoted with its case, so
                 // every dialect uses the name as configured.
@@ -903,7 +903,7 @@ namespace GarroVia
                     // Quotes the table name in the dialect's style and doubles any closing quote
                     // inside the name. Without the doubling, a name holding a backtick, bracket or
                     // double quote would end the identifier early.
-                    string table = tblPrefix + tableStr.Replace(tblSufix, tblSufix + tblSufix) + tblSufix;
+                    string table = tblPrefix + tableStr.Replace(tblSuffix, tblSuffix + tblSuffix) + tblSuffix;
                     db.Execute($"DELETE FROM {table} WHERE part = @part_id", new { part_id = partId });
                 }
 

@@ -377,8 +377,8 @@ namespace GarroVia
                         Task portionTask = Task.Factory.StartNew(delegate (object param)
                         {
                             Partitions part = param as Partitions;
-                            ImportService mImpot = new ImportService(mAppSettings, part);
-                            mImpot.StartImportPart();
+                            ImportService importService = new ImportService(mAppSettings, part);
+                            importService.StartImportPart();
                         }, partitions[curr]);
                         
                         tasks.Add(portionTask);

@@ -190,10 +190,10 @@ namespace GarroVia
                 var part = Convert.ToString(context.Request.RouteValues["partition"]) ?? string.Empty;
                 var path = Convert.ToString(context.Request.RouteValues["path"]) ?? string.Empty;
                 // An empty tail becomes "/api"; otherwise leading slashes are trimmed, so "x/y"
-                // gives "/api/x/y". Case is kept despite the variable name.
-                var pathLower = string.IsNullOrWhiteSpace(path) ? "/api" : "/api/" + path.TrimStart('/');
+                // gives "/api/x/y".
+                var apiPath = string.IsNullOrWhiteSpace(path) ? "/api" : "/api/" + path.TrimStart('/');
 
-                var handler = new ApiRequestHandler(context, part, pathLower, appSettings);
+                var handler = new ApiRequestHandler(context, part, apiPath, appSettings);
                 handler.ProcessRequest();
                 return Task.CompletedTask;
             };
